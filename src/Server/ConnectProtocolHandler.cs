@@ -118,6 +118,8 @@ public partial class ConnectProtocolHandler
         private readonly StreamWriter _writer = writer;
         private readonly SemaphoreSlim _writeLock = new(1, 1);
         private CancellationTokenSource? _statusCts;         // 상태 스트림(구독 중일 때만)
+        /// <summary>연결이 끊기면 취소됩니다(등록 승인 대기를 멈춤).</summary>
+        public CancellationTokenSource Closed { get; } = new();
 
         public string Remote { get; init; } = string.Empty;
         public string Transport { get; init; } = string.Empty;
@@ -245,6 +247,7 @@ public partial class ConnectProtocolHandler
                 // Runs even when the read loop throws, so the push task never outlives the
                 // connection.
                 session.StopStatusPush();
+                session.Closed.Cancel();
             }
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException)
