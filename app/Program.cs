@@ -5,6 +5,7 @@ using System.Reflection;
 using ConnectCompanion.Core.Server;
 
 // 콘솔 컴패니언 서버: TCP 5555(IPv4·IPv6)에서 폰 연결을 받아 각각 ConnectProtocolHandler에 넘깁니다.
+Console.OutputEncoding = System.Text.Encoding.UTF8; // 한글 로그가 어느 콘솔 코드 페이지에서도 읽히도록
 var handler = new ConnectProtocolHandler
 {
     PcVersion = Assembly.GetEntryAssembly()!.GetName().Version!.ToString(3)
