@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using ConnectCompanion.Core.Server;
 
@@ -75,6 +76,28 @@ public class ConnectionTests
         var (_, result) = await phone.PairAsync();
         Assert.Equal("denied", result.Text("error"));
         Assert.Equal("unknown_device", (await phone.AuthAsync()).Text("error"));
+    }
+
+    [Fact]
+    public async Task Pairing_IsCancelled_WhenThePhoneLeaves()
+    {
+        var cancelled = new TaskCompletionSource();
+        var handler = new ConnectProtocolHandler
+        {
+            PairingApprover = async (_, token) =>
+            {
+                using var registration = token.Register(() => cancelled.TrySetResult());
+                await Task.Delay(Timeout.Infinite, token);
+                return true;
+            }
+        };
+        var phone = await Phone.ConnectAsync(handler);
+        await phone.HelloAsync();
+        using var key = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+
+        Assert.Equal("pair_key", (await phone.AskAsync(new { type = "pair_request", publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()) })).Text("type"));
+        phone.Dispose();
+        await cancelled.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
     [Fact]
