@@ -172,7 +172,7 @@ public partial class ConnectProtocolHandler
                 try
                 {
                     provider.Sample(); // 첫 측정은 버리고 델타 기준 생성
-                    await Task.Delay(1000, token); // 델타(네트워크·MB/s) 평활화
+                    await Task.Delay(StatusInterval, token); // 델타(네트워크·MB/s) 평활화
                     while (!token.IsCancellationRequested)
                     {
                         // A send failure ends the loop silently through the general catch. The
